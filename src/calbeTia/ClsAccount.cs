@@ -18,6 +18,14 @@ namespace calbeTia
         public string Secret { get; set; }
         public string Broker { get; set; }
         public string BaseCoin { get; set; }
+        public int Leverage { get; set; }
+        public decimal MarginFraction { get; set; }
+        public decimal MaintenanceMarginRequirement { get; set; }
+
+        public decimal GetCapital()
+        {
+            return clsExecution.GetAccountValue();
+        }
 
         public void LoadDocument(DocumentSnapshot doc)
         {

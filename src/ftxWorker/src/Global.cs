@@ -75,11 +75,11 @@ namespace calbeTia
         /// <summary>
         /// 交易幣別 如 "BTC-MOVE-WK-0924" 實際 ftx API 在下單時需要送出名稱為 "BTC-MOVE-WK-0924"
         /// </summary>
-        public static string tradeCoin { get { return workStrategy.GetTradeCoin(); } }
+        public static string tradeCoin { get { return workStrategy.交易貨幣; } }
         /// <summary>
         /// 結算幣別 如 "USD" 實際 ftx API 在下單時需要送出名稱為 "USD"
         /// </summary>
-        public static string baseCoin { get { return workStrategy.GetBaseCoin(); } }
+        public static string baseCoin { get { return workStrategy.基礎貨幣; } }
         /// <summary>
         /// 手動報價的代碼
         /// </summary>

@@ -50,6 +50,9 @@ namespace calbeTia
             #region 1. 初始化 utility, firestore, ftxApi
 
             Global.Log = LogManager.GetLogger(typeof(Program));
+            Global.auth.SetIds(args.Length > 0 ? args[0] : Global.agentId, Global.projectId);
+            Global.firestore.Initialize();
+            _ = Global.channel.Listen();
             Global.agent.restApp = new ftx_RestApp(ftx_ApiCredentials.TestCredentials);
 
             await Global.firestore.Set("agent", Global.agentId, new { lastOnline = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), version = "1.0.0" });
@@ -71,7 +74,7 @@ namespace calbeTia
             var setting = await Global.firestore.Get("agent", Global.agentId);
             var uid = setting.GetValue<string>("userId");
             var snap = await Global.firestore.Get("user", uid);
-            Global.account.Init(snap);
+            Global.account.LoadDocument(snap);
             var km = snap.ToDictionary();
             var docSet = await Global.firestore.Get("agent", Global.agentId);
             Global.setting.LoadDocument(docSet);
@@ -82,14 +85,20 @@ namespace calbeTia
                 Global.account.Leverage = Math.Min(Convert.ToInt32(km.GetValueOrDefault("leverage", 1)), _tmp);
             }
             #endregion
+            await StartWorker.Start(docSet);
+            await Global.firestore.LoadWorkerData(Global.auth.workerId);
+            await Global.agent.DoLogin(Global.account);
             #endregion
 
             #region 3. 啟動 websocket
 
             _ = sw.KeepAlive();
             CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+            var subscriberApi = await new SubscriberServiceApiClientBuilder { EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
+            await subscriberApi.CreateSubscriptionAsync(new SubscriptionName(Global.projectId, Global.subscriptionId), new TopicName(Global.projectId, Global.topicClient), pushConfig: null, ackDeadlineSeconds: 60);
             SubscriberClient subscriber = await SubscriberClient.CreateAsync(
                     new SubscriptionName(Global.projectId, Global.subscriptionId),
+                    clientCreationSettings: new SubscriberClient.ClientCreationSettings(emulatorDetection: Google.Api.Gax.EmulatorDetection.EmulatorOrProduction),
                     settings: new SubscriberClient.Settings
                     {
                         FlowControlSettings = new Google.Api.Gax.FlowControlSettings(maxOutstandingElementCount: 1000, maxOutstandingByteCount: 500000)
@@ -119,7 +128,8 @@ namespace calbeTia
                             break;
                         case "QUOTE":
                             {
-                                Global.workStrategy.OnMarketData(p.qe);
+                                Global.workStrategy.DoQuote(p.qe);
+                                Global.agent.執行報價(p.qe);
                             }
                             break;
                         default:

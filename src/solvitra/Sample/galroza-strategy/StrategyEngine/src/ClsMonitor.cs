@@ -27,7 +27,7 @@ namespace calbeTia
 
         public async Task SendString(string msg)
         {
-            PublisherClient publisher = await PublisherClient.CreateAsync(new TopicName(Global.projectId, Global.topicServer));
+            PublisherClient publisher = await new PublisherClientBuilder { TopicName = new TopicName(Global.projectId, Global.topicServer), EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             await publisher.PublishAsync(msg);
         }
         public async Task Send<T>(string cmd, T data)
@@ -59,7 +59,7 @@ namespace calbeTia
             p.status = status;
             p.qe = new QuoteEntry();
             p.qe.time = string.Format("{0:s}", DateTime.Now);
-            p.qe.ask = Global.workStrategy.FuturePrice;
+            p.qe.ask = Global.workStrategy.目前報價;
             await Send("STATUS", p);
         }
         public async Task SendQuote(QuoteEntry qe)
@@ -93,7 +93,7 @@ namespace calbeTia
                 default:
                     {
                         double v = -1;
-                        if (cmdline.Length > 2)
+                        if (cmdline.Length > 1)
                         {
                             string s = cmdline.ToUpper();
                             if (s.StartsWith("P") || s.StartsWith("-P") || s.StartsWith("+P")) { double _tmp; bool _isnum = double.TryParse(s.Substring(1), out _tmp); if (_isnum) v = _tmp; }
