@@ -1,3 +1,4 @@
+using FtxApi;
 using Google.Cloud.Firestore;
 using Newtonsoft.Json;
 using QuantConnect.Brokerages.Ftx.Messages;
@@ -15,7 +16,10 @@ namespace calbeTia
     public class ClsAgent
     {
         protected ClsBroker _broker;
+        public ftx_RestApp restApp;
         public bool IsLogin => _broker is not null;
+
+        public void 執行報價(QuoteEntry qe) => _broker?.執行報價(qe);
 
         public async Task DoLogin(ClsAccount account)
         {

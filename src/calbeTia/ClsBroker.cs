@@ -79,5 +79,9 @@ namespace calbeTia
         {
             ;
         }
+
+        public bool IsTradingCoin(string coin) => mg.Strategies.Any(s => s.symbol.Split('-')[0] == coin);
+
+        public bool IsWorkSymbol(string symbol) => mg.Strategies.Any(s => s.symbol == symbol);
     }
 }

@@ -13,7 +13,6 @@ using System.Numerics;
 using System.Security.Authentication;
 using Google.Api;
 using System.Net.Http;
-using static FtxApi.MessageBox;
 using static System.Math;
 using Google.Rpc;
 
@@ -22,6 +21,69 @@ namespace calbeTia
     public class ClsBrokerFtx : ClsBroker
     {
         // 換行模式：定量成交還剩餘多少 且 最後一筆成交超過 xx % ，xx 假設 20
+        public static ftx_RestApp api;
+
+        public ClsBrokerFtx(ClsAccount account)
+        {
+            _account = account;
+        }
+
+        // 以帳號的 key/secret 建立交易所連線，記錄登入時的部位
+        public async Task apiSetting()
+        {
+            api = new ftx_RestApp(new ftx_ApiCredentials(_account.APIKey, _account.Secret));
+            clsMGT.OriginalPosition.Clear();
+            foreach (var p in await api.AccountPosition())
+            {
+                clsMGT.OriginalPosition[p.future] = new InitialPosition { initialSize = p.netSize };
+            }
+        }
+
+        // 跟隨 client 的 orders 頻道中該商品的委託變化
+        public async Task<List<FtxOrder>> goWs(string productCode, ftx_RestApp client)
+        {
+            var ls = new List<FtxOrder>();
+            Action<FtxOrder> onOrder = o =>
+            {
+                if (o.market == productCode) lock (ls) ls.Add(o);
+            };
+            client.OrderChanged += onOrder;
+            _ = Task.Delay(5000).ContinueWith(_ => client.OrderChanged -= onOrder);
+            return ls;
+        }
+
+        // 等待撤單的 closed 回報(最多約 3 秒)，寫入校對紀錄
+        public async Task orderControl_WebsocketResponse(string symbol, IFtxResult result)
+        {
+            List<FtxOrder> closed = new();
+            for (int i = 0, n = -1; i < 30 && (closed.Count == 0 || closed.Count != n); i++)
+            {
+                n = closed.Count;
+                await Task.Delay(100);
+                lock (result.newWs) closed = result.newWs.Where(o => o.status == "closed").ToList();
+            }
+            var pos = clsExecution.GetExposure(symbol);
+            foreach (var o in closed)
+            {
+                Restful rest;
+                lock (mg.lockObj) rest = mg.dictRestful.Values.FirstOrDefault(r => r.id == o.id) as Restful;
+                var size = o.side == "buy" ? o.filledSize : -o.filledSize;
+                log.Debug($"撤單 {o.id} {o.market} filled:{size}");
+                await clsMGT.doc.Collection("workers").Document(clsMGT.workerId).Collection("校對紀錄").Document(string.IsNullOrEmpty(rest?.strategyId) ? "FFFFFFFF" : rest.strategyId)
+                    .Collection("detail").Document(o.id.ToString()).SetAsync(new Dictionary<string, object>{
+                        { "symbol", o.market },
+                        { "time", o.createdAt },
+                        { "positionBefore", pos - size },
+                        { "positionAfter", pos },
+                        { "size", size },
+                        { "type", o.type == "limit" ? "Limit" : "Market" },
+                        { "orderIsLong", o.side == "buy" },
+                        { "price", o.price },
+                        { "orderFillPrice", o.avgFillPrice },
+                        { "orderId", o.id },
+                });
+            }
+        }
 
         public void AddServerInfo(string msg)
         {

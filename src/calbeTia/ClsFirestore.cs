@@ -17,11 +17,19 @@ namespace calbeTia
 {
     public class ClsFirestore
     {
-        public FirestoreDb db;
-
         public void Initialize()
         {
             doc = FirestoreDb.Create(clsMGT.auth.serverId);
+        }
+
+        public async Task Set(string collection, string id, object data)
+        {
+            await doc.Collection(collection).Document(id).SetAsync(data, SetOptions.MergeAll);
+        }
+
+        public async Task<DocumentSnapshot> Get(string collection, string id)
+        {
+            return await doc.Collection(collection).Document(id).GetSnapshotAsync();
         }
 
         public static T Get<T>(Dictionary<string, object> dict, string key)

@@ -13,6 +13,7 @@ namespace PubSubStandIn
             var builder = WebApplication.CreateBuilder(args);
             builder.WebHost.ConfigureKestrel(k => k.ConfigureEndpointDefaults(e => e.Protocols = HttpProtocols.Http2));
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+            builder.Logging.AddFilter("Grpc", LogLevel.Warning);
             builder.Services.AddGrpc();
             builder.Services.AddSingleton<Store>();
             var app = builder.Build();
@@ -42,10 +43,11 @@ namespace PubSubStandIn
             }
         }
 
-        public void Check(string name)
+        /// <summary>The topic of the subscription; NotFound when it does not exist.</summary>
+        public string Check(string name)
         {
             lock (subs)
-                if (!subs.ContainsKey(name)) throw new RpcException(new Status(StatusCode.NotFound, "Subscription does not exist: " + name));
+                return subs.TryGetValue(name, out var s) ? s.Topic : throw new RpcException(new Status(StatusCode.NotFound, "Subscription does not exist: " + name));
         }
 
         /// <summary>Gives each message an id and publish time and hands it to every subscription of the topic.</summary>

@@ -30,6 +30,11 @@ namespace PubSubStandIn
             return Task.FromResult(request);
         }
 
+        public override Task<Subscription> GetSubscription(GetSubscriptionRequest request, ServerCallContext context)
+        {
+            return Task.FromResult(new Subscription { Name = request.Subscription, Topic = store.Check(request.Subscription) });
+        }
+
         public override Task<Empty> Acknowledge(AcknowledgeRequest request, ServerCallContext context)
         {
             store.Ack(request.Subscription, request.AckIds);

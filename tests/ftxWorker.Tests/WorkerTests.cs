@@ -25,6 +25,7 @@ namespace ftxWorker.Tests
         public readonly ConcurrentQueue<ClsPackage> replies = new();
         public readonly MemoryAppender logs = new();
         public int leverageWhenAgentHasNone;
+        public string subscribedTopic;
 
         public async Task InitializeAsync()
         {
@@ -50,11 +51,11 @@ namespace ftxWorker.Tests
             leverageWhenAgentHasNone = Global.account.Leverage;
 
             TestEnv.Fresh();
-            await StartProgram(api);
+            subscribedTopic = await StartProgram(api);
             ((Hierarchy)log4net.LogManager.GetRepository(typeof(Program).Assembly)).Root.AddAppender(logs);
         }
 
-        static async Task StartProgram(SubscriberServiceApiClient api)
+        static async Task<string> StartProgram(SubscriberServiceApiClient api)
         {
             var last = Global.subscriptionId;
             while (DateTime.Now.ToString("yyyyMMdd-HHmmss") == last?[3..]) await Task.Delay(100);
@@ -62,7 +63,7 @@ namespace ftxWorker.Tests
             for (int i = 0; ; i++)
             {
                 await Task.Delay(200);
-                try { await api.GetSubscriptionAsync(new SubscriptionName(Global.projectId, Global.subscriptionId)); return; }
+                try { return (await api.GetSubscriptionAsync(new SubscriptionName(Global.projectId, Global.subscriptionId))).Topic; }
                 catch (RpcException) when (i < 150) { }
             }
         }
@@ -105,6 +106,7 @@ namespace ftxWorker.Tests
             Assert.IsType<StgBDS>(Global.workStrategy);
             Assert.Equal("BTC-PERP", Global.tradeCoin);
             Assert.True(Global.agent.IsLogin);
+            Assert.Equal(new TopicName(Global.projectId, Global.topicClient).ToString(), w.subscribedTopic);
         }
 
         [Fact]

@@ -98,7 +98,7 @@ namespace calbeTia
             await subscriberApi.CreateSubscriptionAsync(new SubscriptionName(Global.projectId, Global.subscriptionId), new TopicName(Global.projectId, Global.topicClient), pushConfig: null, ackDeadlineSeconds: 60);
             SubscriberClient subscriber = await SubscriberClient.CreateAsync(
                     new SubscriptionName(Global.projectId, Global.subscriptionId),
-                    clientCreationSettings: new SubscriberClient.ClientCreationSettings(emulatorDetection: Google.Api.Gax.EmulatorDetection.EmulatorOrProduction),
+                    clientCreationSettings: new SubscriberClient.ClientCreationSettings().WithEmulatorDetection(Google.Api.Gax.EmulatorDetection.EmulatorOrProduction),
                     settings: new SubscriberClient.Settings
                     {
                         FlowControlSettings = new Google.Api.Gax.FlowControlSettings(maxOutstandingElementCount: 1000, maxOutstandingByteCount: 500000)
