@@ -7,7 +7,7 @@ namespace calbeTia
     /// </summary>
     public static class clsMGT
     {
-        public static FirestoreDb doc => FtxBrokerage.doc;
+        public static FirestoreDb doc => QuantConnect.Brokerages.Ftx.FtxBrokerage.doc;
         public static ClsAuth auth => Global.auth;
         public static string workerId => auth.workerId;
         public static readonly object lockLS校對紀錄 = new();

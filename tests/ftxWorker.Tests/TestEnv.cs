@@ -1,6 +1,7 @@
 using calbeTia;
 using FtxApi;
 using log4net;
+using System.Reflection;
 
 namespace ftxWorker.Tests
 {
@@ -11,15 +12,8 @@ namespace ftxWorker.Tests
     public static class TestEnv
     {
         public const string WorkerId = "ftx.01";
-        public static readonly string Root = FindRoot();
+        public static readonly string Root = typeof(TestEnv).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Root").Value;
         public static string FirestoreFile => Environment.GetEnvironmentVariable("FIRESTORE_DATA");
-
-        static string FindRoot()
-        {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "ftxWorker.slnx"))) d = d.Parent;
-            return d.FullName;
-        }
 
         public static void Fresh()
         {

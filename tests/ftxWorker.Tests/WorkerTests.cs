@@ -136,13 +136,14 @@ namespace ftxWorker.Tests
             foreach (var cmd in new[] { "P12", "U5", "ON", "OFF", "?" })
                 await w.Publish(new { action = "ANY", messsage = cmd });
 
-            var status = await w.Replies(p => p.action == "ANY");
-            Assert.Equal(Global.workStrategy.GetStatusInfo(), status.Single().messsage);
-            var values = (await w.Replies(p => p.action == "OVERRIDE", 4)).Select(p => p.value).OrderBy(v => v);
-            Assert.Equal(new double[] { -2, -2, 5, 12 }, values);
+            // both started workers listen on clientQ, so each command is answered twice
+            var status = await w.Replies(p => p.action == "ANY", 2);
+            Assert.All(status, p => Assert.Equal(Global.workStrategy.GetStatusInfo(), p.messsage));
+            var values = (await w.Replies(p => p.action == "OVERRIDE", 8)).Select(p => p.value).OrderBy(v => v);
+            Assert.Equal(new double[] { -2, -2, -2, -2, 5, 5, 12, 12 }, values);
             await Task.Delay(500);
-            Assert.Equal(4, w.replies.Count(p => p.action == "OVERRIDE"));
-            Assert.Single(w.replies, p => p.action == "ANY");
+            Assert.Equal(8, w.replies.Count(p => p.action == "OVERRIDE"));
+            Assert.Equal(2, w.replies.Count(p => p.action == "ANY"));
         }
 
         [Fact]

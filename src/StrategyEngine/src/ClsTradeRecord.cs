@@ -65,5 +65,12 @@ namespace calbeTia
         /// //pending ,complete , cancel, reject
         /// </summary>
         public string 狀態 { get; set; }
+        public DateTime 時戳 { get; set; }
+        public string 商品 { get; set; }
+        public int 部位 { get; set; }
+        public int 方向 { get; set; }
+        public string 貨幣 { get; set; }
+        public decimal 報價 { get; set; }
+        public decimal 成交量 { get; set; }
     }
 }

@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
 using System.ComponentModel;
+using System.Reflection;
 using ginq = System.Linq;
 
 namespace calbeTia
@@ -43,8 +45,7 @@ namespace calbeTia
         /// <summary> 等待下單, open = 已下單未成交, filled = 已成交, pending_cancel = 等待取消, closed => 完全成交或已經取消
         /// 狀態:等待下單,下單中(掛價中),完成,未下單成功,取消單
         /// </summary>
-        [JsonConverter(typeof(StringEnumConverter))]
-        public enum狀態 狀態 { get; set; }
+        public int 狀態;
         /// <summary>
         /// 實際成交價格 .點價
         /// </summary>
@@ -59,5 +60,47 @@ namespace calbeTia
         /// </summary>
         public string 停止時間 { get; set; }
 
+        public DateTime 進場日期;
+        public decimal 進場價位;
+        public List<ClsTradeRecord> trades = new(), listTrade = new();
+        public List<StgInfo> infoList = new();
+        public int 自下筆交易起的最大量, 掛單中部位, 自cancel起的最大量, 方向, 方向停損;
+        public decimal? 多出場價, 空出場價;
+        public decimal 每次價差;
+        public bool 新單已掛, Trading;
+        public enum快訊狀態 快訊確認;
+        public enum停損狀態 停損狀態;
+        public List<ClsOrder> orders = new();
+        public List<int> ticksActualTrades = new();
+        public string 國際碼;
+
+        public int 交易中部位 => trades.Sum(t => t.部位);
+        public decimal 最近進場價 => trades.LastOrDefault()?.成交價 ?? 0;
+
+        public class StgInfo
+        {
+            public DateTime dt;
+            public string info;
+        }
+
+        public bool IsOrderId(long id) => orders.Any(o => o.orderId == id.ToString());
+
+        /// <summary>
+        /// 存檔用: 公開欄位 (LoadDocument 以 LoadField 讀回)
+        /// </summary>
+        public Dictionary<string, object> GetDict() => GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).ToDictionary(f => f.Name, f => f.GetValue(this));
+
+        public void LoadField(string key, object value)
+        {
+            var f = GetType().GetField(key);
+            f.SetValue(this, value == null ? null : JToken.FromObject(value).ToObject(f.FieldType));
+        }
+
+        public void ApplyOrderUpdate(long orderId, string state, decimal price, decimal filled)
+        {
+            if (!IsOrderId(orderId)) return;
+            this.filled = filled;
+            if (state == "closed") orders.RemoveAll(o => o.orderId == orderId.ToString());
+        }
     }
 }

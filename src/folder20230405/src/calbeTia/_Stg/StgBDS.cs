@@ -1,4 +1,3 @@
-using FtxApi.WebSocket.Channel.Responses;
 using Google.Cloud.Firestore;
 using Newtonsoft.Json;
 using System.ComponentModel;
@@ -17,8 +16,8 @@ namespace calbeTia
 
         public decimal 基準價 { get; set; }
 
-        public decimal 目標多 => Math.Max(stg.LatestQuotePrice, 0) * (1 + decimal.Parse(stg.多進場, CultureInfo.InvariantCulture));
-        public decimal 目標空 => Math.Max(stg.LatestQuotePrice, 0) * (1 + decimal.Parse(stg.空進場, CultureInfo.InvariantCulture));
+        public decimal 目標多 => Math.Max(進場價位, 0) * (1 + decimal.Parse(stg.多進場, CultureInfo.InvariantCulture));
+        public decimal 目標空 => Math.Max(進場價位, 0) * (1 - decimal.Parse(stg.空進場, CultureInfo.InvariantCulture));
         public int 停損次數 { get; set; } = 0;
         public decimal 停損價 => 最近進場價 * (1M + (方向 == (int)enum方向.多 ? -decimal.Parse(stg.停損比, CultureInfo.InvariantCulture) : decimal.Parse(stg.停損比, CultureInfo.InvariantCulture)));
         public decimal 極值 { get; set; } = 0;
@@ -72,7 +71,6 @@ namespace calbeTia
                 {
                     sti.新單已掛 = false;
                     await DoSquare(sti, qe, "移除等待中的單");
-                    continue;
                 }
 
                 if (sti.多出場價 is null && sti.空出場價 is null)

@@ -1,6 +1,4 @@
-using FtxApi.Exceptions;
-using FtxApi.Rest.Responses;
-using FtxApi.WebSocket.Channel.Responses;
+using FtxApi;
 using Google.Cloud.Firestore;
 using Newtonsoft.Json;
 using System.ComponentModel;
@@ -65,6 +63,11 @@ namespace calbeTia
         public int 下單頻率 { get; set; }
         public int 每次下單口數 { get; set; }
 
+        public string StrategyName => 策略;
+
+        public DateTime dtNextQuote;
+        public int NextQuoteInterval, NextQuoteOffset;
+
         #endregion
 
         #region --- 方法 / procedures ---
@@ -110,11 +113,12 @@ namespace calbeTia
 
             sti.listTrade.Add(tr);
             listTrade.Add(tr);
+            sti.狀態 = sti.交易中部位 > 0 ? (int)enum狀態.作多 : sti.交易中部位 < 0 ? (int)enum狀態.作空 : (int)enum狀態.空手;
 
             switch (Server)
             {
-                case "ftx": await DoTradeFtx(tr); break;
-                case "bnc": await DoTradeBinance(tr); break;
+                case "ftx": await DoFtxOrder(tr); break;
+                case "bnc": await DoBinanceMarketOrder(tr); break;
                 case "okx": await DoTradeOkx(tr); break;
                 case "sim": await DoTradeSim(tr); break;
             }
@@ -124,8 +128,16 @@ namespace calbeTia
 
         public async Task DoFtxOrder(ClsTradeRecord tr)
         {
-            while (true) try { var r = await Ftx.Market_orderAsync(marketSymbol: tr.coin, side: (tr.部位 > 0 ? OrderSide.Buy : OrderSide.Sell), size: (decimal)Math.Abs(tr.部位), price: tr.quotePrice); break; } catch (Exception x) { FileLog("log", "FTX未下單", x.Message); }
+            while (true) try { var r = await Ftx.Market_orderAsync(marketSymbol: tr.貨幣, side: (tr.部位 > 0 ? OrderSide.Buy : OrderSide.Sell), size: (decimal)Math.Abs(tr.部位), price: tr.報價); break; } catch (Exception x) { FileLog("log", "FTX未下單", x.Message); }
         }
+
+        public async Task DoTradeOkx(ClsTradeRecord tr)
+        {
+            await marketOrder(tr);
+        }
+
+        //模擬: 只記錄交易
+        public Task DoTradeSim(ClsTradeRecord tr) => Task.CompletedTask;
 
         public async Task DoBinanceMarketOrder(ClsTradeRecord tr)
         {
@@ -159,7 +171,6 @@ namespace calbeTia
                     if (X.MarketSymbol == "BTC-PERP")
                     {
                         Console.WriteLine($"FTX市價下單中...{msg}  {X.Equity}  {filled}  {qe.price}");
-                        await Api.FTX_marketOrder(msg, X.MarketSymbol, filled, qe.price);
                         Console.WriteLine($"FTX市價下單結束...{msg}");
 
                         await DoTrade(sti, filled, qe, msg, (decimal)filled);
@@ -195,7 +206,6 @@ namespace calbeTia
                     if (X.MarketSymbol == "BTC-PERP")
                     {
                         Console.WriteLine($"FTX市價下單中...{msg}  {X.Equity}  {filled}  {qe.price}");
-                        await Api.FTX_marketOrder(msg, X.MarketSymbol, -filled, qe.price);
                         Console.WriteLine($"FTX市價下單結束...{msg}");
 
                         await DoTrade(sti, -filled, qe, msg, (decimal)filled);
@@ -226,7 +236,6 @@ namespace calbeTia
                     if (X.MarketSymbol == "BTC-PERP")
                     {
                         Console.WriteLine($"FTX市價下單中...{msg}  {X.Equity}  {filled}  {qe.price}");
-                        await Api.FTX_marketOrder(msg, X.MarketSymbol, position, qe.price);
                         Console.WriteLine($"FTX市價下單結束...{msg}");
 
                         await DoTrade(sti, position, qe, msg, filled);
@@ -271,7 +280,7 @@ namespace calbeTia
         {
             Dictionary<string, object> docData = doc.ToDictionary();
 
-            PropertyInfo[] props = typeof(StgBase).GetProperties(BindingFlags.Public | BindingFlags.Instance);
+            PropertyInfo[] props = GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
             foreach (PropertyInfo prop in props)
             {
@@ -398,6 +407,22 @@ namespace calbeTia
 
             if (!TestAndSetNextQuote()) return;
             ExecQuote(qe);
+        }
+
+        //報價節流: 每 報價間隔 秒 (偏移 報價偏移 秒) 執行一次
+        public bool TestAndSetNextQuote()
+        {
+            if (DateTime.Now < dtNextQuote) return false;
+            if (NextQuoteInterval <= 0) return true;
+
+            var t = DateTime.Now.AddSeconds(-NextQuoteOffset);
+            dtNextQuote = t.Date.AddSeconds((Math.Floor(t.TimeOfDay.TotalSeconds / NextQuoteInterval) + 1) * NextQuoteInterval + NextQuoteOffset);
+            return true;
+        }
+
+        public string GetStatusInfo()
+        {
+            return $"{策略} {交易貨幣} 部位:{部位} 報價:{目前報價} 資金:{資金淨值}";
         }
 
         public static void AddStgInfo(StgItemBase sti, string msg)

@@ -1,4 +1,3 @@
-using FtxApi.WebSocket.Channel.Responses;
 using static calbeTia.FtxProcess;
 using static calbeTia.Utility;
 
@@ -16,6 +15,12 @@ namespace calbeTia
 
         public decimal 進場機率 { get; set; }
         public int 最多口數 { get; set; }
+
+        public override StgItemBase CreateStgItem(DateTime dt, decimal price)
+        {
+            base.CreateStgItem(dt, price);
+            return new StgItemRandBS { 進場日期 = dt, 進場價位 = price };
+        }
 
         public override void Start()
         {
@@ -36,8 +41,8 @@ namespace calbeTia
 
                     if (p <= (double)進場機率 || m == 0)
                     {
-                        var pos = sti.交易中部位 == 0 ? intRandom(3, 10) : 0;
-                        if (intRandom(0, 1) == 0) pos = -pos;
+                        var pos = sti.交易中部位 == 0 ? intRandom(3, 10) : -sti.交易中部位;
+                        if (sti.交易中部位 == 0 && intRandom(0, 1) == 0) pos = -pos;
                         await DoTrade(sti, pos, qe, pos < 0 ? $"做空{-pos}" : $"做多{pos}");
                     }
                 }

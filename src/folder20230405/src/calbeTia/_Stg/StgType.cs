@@ -9,12 +9,20 @@ namespace calbeTia
     public enum enum狀態 { 空手, 作多, 作空, 停止, 策略 }
     public enum enum貨幣 { BTC, ETH }
     public enum enum部位管理 { 固定口數, 槓桿 }
+    public enum enum方向 { 空 = -1, 多 = 1 }
+    public enum enum停損狀態 { 空, 停損, 停損中, 停損結束, 進出場 }
+    public enum enum快訊狀態 { None, Waiting }
+    public enum enumExchange { FTX, Binance, OKX, Sim }
+    public enum CoinType { Derivative, Spot }
 
     public class QuoteEntry
     {
         public DateTime timestamp;
         public string symbol;
         public decimal price;
+        public int position;
+        public string time;
+        public decimal ask;
     }
 
     public class ClsOrder
@@ -24,5 +32,7 @@ namespace calbeTia
         public decimal qty;                    //數量
         public decimal price;                  //成交
         public string orderId;                 //單號
+        public string symbol, strategyId, strategyName, contractName, orderUid;
+        public bool isFromStrategy, isLong;
     }
 }
