@@ -47,33 +47,40 @@ namespace ftxWorker.Tests
             var seed = JObject.Parse(File.ReadAllText(TestEnv.FirestoreFile));
             seed["agent/srUqzcKq"]["leverage"] = 0;
             File.WriteAllText(TestEnv.FirestoreFile, seed.ToString());
-            await StartProgram(api);
+            await StartProgram(api, 1);
             leverageWhenAgentHasNone = Global.account.Leverage;
 
             TestEnv.Fresh();
-            subscribedTopic = await StartProgram(api);
+            subscribedTopic = await StartProgram(api, 1);
             ((Hierarchy)log4net.LogManager.GetRepository(typeof(Program).Assembly)).Root.AddAppender(logs);
         }
 
-        static async Task<string> StartProgram(SubscriberServiceApiClient api)
+        async Task<string> StartProgram(SubscriberServiceApiClient api, int listening)
         {
             var last = Global.subscriptionId;
             while (DateTime.Now.ToString("yyyyMMdd-HHmmss") == last?[3..]) await Task.Delay(100);
             _ = Program.Main(new[] { TestEnv.WorkerId });
+            string topic;
             for (int i = 0; ; i++)
             {
                 await Task.Delay(200);
-                try { return (await api.GetSubscriptionAsync(new SubscriptionName(Global.projectId, Global.subscriptionId))).Topic; }
+                try { topic = (await api.GetSubscriptionAsync(new SubscriptionName(Global.projectId, Global.subscriptionId))).Topic; break; }
                 catch (RpcException) when (i < 150) { }
             }
+            // every started worker answers before the next start takes over Global.subscriptionId
+            var answered = replies.Count(p => p.action == "ANY") + listening;
+            await Publish(new { action = "ANY", messsage = "?" });
+            for (int i = 0; replies.Count(p => p.action == "ANY") < answered; i++)
+                if (i < 300) await Task.Delay(100); else throw new TimeoutException("worker not listening");
+            return topic;
         }
 
         public async Task Publish(object package) => await clientQ.PublishAsync(JsonConvert.SerializeObject(package));
 
-        public async Task<List<ClsPackage>> Replies(Func<ClsPackage, bool> match, int count = 1)
+        public async Task<List<ClsPackage>> Replies(Func<ClsPackage, bool> match, int count = 1, int from = 0)
         {
-            for (int i = 0; i < 50 && replies.Count(match) < count; i++) await Task.Delay(100);
-            return replies.Where(match).ToList();
+            for (int i = 0; i < 100 && replies.Skip(from).Count(match) < count; i++) await Task.Delay(100);
+            return replies.Skip(from).Where(match).ToList();
         }
 
         public async Task DisposeAsync()
@@ -131,19 +138,20 @@ namespace ftxWorker.Tests
         [Fact]
         public async Task Remote_commands_answer_or_override()
         {
+            var from = w.replies.Count;
             foreach (var ignored in new[] { "__HEARTBEAT__", "DIAG", "STATUS", "" })
                 await w.Publish(new { action = "ANY", messsage = ignored });
             foreach (var cmd in new[] { "P12", "U5", "ON", "OFF", "?" })
                 await w.Publish(new { action = "ANY", messsage = cmd });
 
             // both started workers listen on clientQ, so each command is answered twice
-            var status = await w.Replies(p => p.action == "ANY", 2);
+            var status = await w.Replies(p => p.action == "ANY", 2, from);
             Assert.All(status, p => Assert.Equal(Global.workStrategy.GetStatusInfo(), p.messsage));
-            var values = (await w.Replies(p => p.action == "OVERRIDE", 8)).Select(p => p.value).OrderBy(v => v);
+            var values = (await w.Replies(p => p.action == "OVERRIDE", 8, from)).Select(p => p.value).OrderBy(v => v);
             Assert.Equal(new double[] { -2, -2, -2, -2, 5, 5, 12, 12 }, values);
             await Task.Delay(500);
-            Assert.Equal(8, w.replies.Count(p => p.action == "OVERRIDE"));
-            Assert.Equal(2, w.replies.Count(p => p.action == "ANY"));
+            Assert.Equal(8, w.replies.Skip(from).Count(p => p.action == "OVERRIDE"));
+            Assert.Equal(2, w.replies.Skip(from).Count(p => p.action == "ANY"));
         }
 
         [Fact]
