@@ -99,6 +99,7 @@ namespace calbeTia
             catch (Exception ex)
             {
                 log.Error("A problem has occurred. Detail at code LoadAccountData" + stage, ex);
+                throw;
             }
         }
 

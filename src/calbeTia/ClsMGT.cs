@@ -88,10 +88,17 @@ namespace calbeTia
                 var order = new ClsOrder { symbol = s.symbol, strategyId = s.strategyId, strategyName = s.strategyName, contractName = s.contractName, orderUid = Guid.NewGuid().ToString(),
                     isFromStrategy = true, isLong = entry ? s.isLong : !s.isLong, price = clsStrategies.DefaultOrderPrice(s.symbol) };
                 log.Debug($"StrategiesExecute {s.strategyId} {(entry ? "進場" : "出場")} {s.symbol}");
-                if (entry)
-                    await Global.agent.DoMarketOrder(order);
-                else
-                    await Global.agent.DoLimitOrder(order);
+                try
+                {
+                    if (entry)
+                        await Global.agent.DoMarketOrder(order);
+                    else
+                        await Global.agent.DoLimitOrder(order);
+                }
+                catch (Exception ex)
+                {
+                    log.Error($"StrategiesExecute {s.strategyId}", ex);
+                }
             }
         }
     }

@@ -25,6 +25,7 @@ namespace calbeTia
     {
         public RestfulOrder Result { get; } = new Restful();
         public Exception Exception { get; set; }
+        public Task Reply { get; set; }  // 交易所回覆 (送出委託的背景工作)
     }
 
     /// <summary>
@@ -61,7 +62,7 @@ namespace calbeTia
             MarketPrice = clsStrategies.DefaultOrderPrice(symbol);
             Add(task);
             lock (mg.lockObj) mg.dictRestful[Guid.NewGuid().ToString()] = rest;
-            _ = Task.Run(async () =>
+            task.Reply = Task.Run(async () =>
             {
                 try
                 {
@@ -96,6 +97,7 @@ namespace calbeTia
 
         public async Task Cancel()
         {
+            await Task.WhenAll(this.Select(t => t.Reply));  // 等回覆, 取得單號
             foreach (var t in this.Where(t => t.Result.id != 0 && t.Result.filled != t.Result.quantity).ToList())
             {
                 await ClsBrokerFtx.api.CancelOrder(t.Result.id.ToString());

@@ -115,6 +115,12 @@ namespace ftxWorker.Tests
                 Assert.Equal(("ETH-PERP", "Limit", false, 0.0, 0.5), ((string)row["symbol"], (string)row["type"], (bool)row["orderIsLong"], (double)row["size"], (double)row["positionAfter"]));
             }
             Assert.Equal(0.5m, await Position("ETH-PERP"));
+
+            var oc = new clsOrderControl("ETH-PERP", "s01");           // cancelled before the exchange's reply: waits for it
+            oc.DoLimitOrderFTX(0.5m, 1600m, "ETH-PERP", 0, 1, 0, "s01");
+            var sent = oc.Current.Result;
+            await oc.Cancel();
+            Assert.Equal("closed", (await exchange.GetOrderStatus(sent.id)).status);
             await Global.agent.DoLogout();
         }
 
@@ -177,6 +183,8 @@ namespace ftxWorker.Tests
             Assert.Empty(FtxBrokerage.Position);
             var w = await Worker.GetSnapshotAsync();
             Assert.Equal(("m001", "u001"), (w.GetValue<string>("会员"), w.GetValue<string>("email")));
+            await Worker.UpdateAsync("account", "none");                // no such account: loading the worker fails
+            await Assert.ThrowsAnyAsync<Exception>(() => Global.firestore.LoadWorkerData(TestEnv.WorkerId));
 
             var s = clsMGT.doc.Document("strategies/s02");
             await s.SetAsync(new { type = "Derivative", symbol = "BTC-PERP" });
@@ -188,6 +196,17 @@ namespace ftxWorker.Tests
             await FtxBrokerage.baseDocument.Collection("coinlist").Document("Nikkei225").SetAsync(new { symbol = "none", capacity = 20 });
             var ex = await Assert.ThrowsAsync<Exception>(async () => await Global.firestore.LoadStrategyData(await s.GetSnapshotAsync()));
             Assert.Equal("Nikkei225 幣種未定義！", ex.Message);
+        }
+
+        [Fact]
+        public async Task Strategies_of_one_minute_all_run_when_an_order_call_fails()
+        {
+            await Start(login: false);                                  // no broker: every order call throws
+            await clsMGT.doc.Document("strategies/s02").SetAsync(new { workerId = TestEnv.WorkerId, symbol = "ETH-PERP", entryTime = Taipei(0), exitTime = Taipei(30), contractName = "c02" });
+            await clsMGT.doc.Document("strategies/s01").UpdateAsync("entryTime", Taipei(0));
+            await clsMGT.StrategiesExecute();
+            foreach (var id in new[] { "s01", "s02" })
+                Assert.True((await clsMGT.doc.Document("strategies/" + id).GetSnapshotAsync()).ToDictionary().ContainsKey("lastRun"));
         }
 
         [Fact]

@@ -103,7 +103,7 @@ namespace ftxWorker.Tests
             var stg = await Start(new() { ["Server"] = "okx", ["固定口數"] = 2 });
             var sti = stg.listStgItem.Single();
 
-            await Api.LimitOrder("test", "BTC-PERP", 1, 19000);         // rests open, followed by the item
+            await Api.LimitOrder("test", "BTC-PERP", 2, 19000);         // rests open, followed by the item
             var first = sti.orders.Single().orderId;
             var done = FtxProcess.wsOrderRunId[first].Task;
             await Api.CancelOrder("BTC-PERP", long.Parse(first));      // its "closed" update comes later
@@ -115,9 +115,58 @@ namespace ftxWorker.Tests
             await Quote(stg, 20010);                                    // the strategy holds 2
             Assert.Equal(2, await Exchange());
 
-            await Api.LimitOrder("test", "BTC-PERP", 1, 19500);
+            await Api.LimitOrder("test", "BTC-PERP", 1, 19500);         // the item's second order: its own size (1), not the first's (2), decides
             ftx_RestApp.SetMarketPrice("BTC-PERP", 19500);              // it fills 1 of the 2: the remaining 1 goes at market (FTX限價或市價單 = 2)
             Assert.Equal(4, await Exchange());
+        }
+
+        [Fact]
+        public async Task BDS_stop_count_and_stop_states_off_the_okx_path()
+        {
+            var stg = await Start(new() { ["Server"] = "ftx" });
+            var sti = (StgItemBDS)stg.listStgItem.Single();
+
+            sti.停損狀態 = enum停損狀態.停損;                              // stopped once less than 最多停損次數 (1): enters again
+            await Quote(stg, 20010);
+            Assert.Equal((enum停損狀態.停損, (int)enum方向.多), (sti.停損狀態, sti.方向));
+            (sti.方向, sti.停損次數) = (0, 1);                              // 最多停損次數 reached: the stop holds
+            await Quote(stg, 20010);
+            Assert.Equal((enum停損狀態.停損中, 0), (sti.停損狀態, sti.方向));
+
+            // short after a long signal, the last stop was short (方向停損 空), stop state not 停損結束: the short is closed
+            (sti.停損狀態, sti.停損次數, sti.狀態, sti.方向, sti.方向停損) = (enum停損狀態.空, 0, (int)enum狀態.作空, (int)enum方向.多, (int)enum方向.空);
+            sti.trades.Add(new ClsTradeRecord { 部位 = -1, 成交價 = 20000 });
+            Api.KBars.Clear();
+            await Quote(stg, 19900);
+            Assert.Equal(1, stg.listTrade.Last().部位);
+            Assert.Contains(sti.infoList, i => i.info.StartsWith("上一單停損后反方向做多"));
+            Assert.Equal(1, await Exchange());
+        }
+
+        [Fact]
+        public async Task Quotes_arriving_together_run_one_after_the_other()
+        {
+            var stg = await Start(new() { ["Server"] = "okx" });
+            await Quote(stg, 20000);
+            await Quote(stg, 20010);
+            await Quote(stg, 19990);                                    // long, 多出場價 20000
+            QuoteEntry Q(decimal price) => new() { timestamp = DateTime.Now, symbol = "BTC-PERP", price = price };
+            await Task.WhenAll(stg.DoQuote(Q(20000)), stg.DoQuote(Q(20010)));     // exits, then enters again
+            Assert.Equal(new[] { 1, -1, 1 }, stg.listTrade.Select(t => t.部位));
+            Assert.Equal(3, await TradesInDb());
+        }
+
+        [Fact]
+        public async Task A_refused_order_ends_in_an_error_after_a_few_tries_on_the_ftx_and_bnc_paths()
+        {
+            var stg = await Start(new() { ["Server"] = "ftx" });
+            foreach (var server in new[] { "ftx", "bnc" })
+            {
+                stg.Server = server;
+                var trade = Task.Run(() => stg.DoTrade(stg.listStgItem.Single(), 1, new QuoteEntry { timestamp = DateTime.Now, symbol = "LUNA-PERP", price = 1 }, "disabled market"));
+                Assert.Same(trade, await Task.WhenAny(trade, Task.Delay(10000)));
+                Assert.Equal("market LUNA-PERP is disabled", (await Assert.ThrowsAnyAsync<Exception>(() => trade)).Message);
+            }
         }
 
         [Fact]
@@ -146,20 +195,22 @@ namespace ftxWorker.Tests
         public async Task Sizing_capital_and_quote_throttle_rules()
         {
             var offset = ((int)DateTime.Now.TimeOfDay.TotalSeconds + 1800) % 3600;     // the next quote time is about 30 minutes away
-            var stg = await Start(new() { ["Server"] = "sim", ["報價間隔"] = 3600, ["報價偏移"] = offset, ["固定口數"] = 3 });
+            var stg = await Start(new() { ["Server"] = "sim", ["報價間隔"] = 3600, ["報價偏移"] = offset, ["固定口數"] = 3, ["部位管理"] = 1 });
             var sti = (StgItemBDS)stg.listStgItem.Single();
+            Assert.Equal(enum部位管理.槓桿, stg.部位管理);                   // an enum setting stored as a number
+            stg.部位管理 = enum部位管理.固定口數;
             QuoteEntry Q(string symbol, decimal price) => new QuoteEntry { timestamp = DateTime.Now, symbol = symbol, price = price };
 
             stg.更新資金淨值();                                          // no quote yet: unchanged
             Assert.Equal(10000, stg.資金淨值);
 
-            stg.DoQuote(Q("BTC-PERP", 20100));
+            await stg.DoQuote(Q("BTC-PERP", 20100));
             Assert.StartsWith("拉高20100", sti.infoList.Last().info);     // ran: 20100 is above 目標多
-            stg.DoQuote(Q("BTC-PERP", 20200));
+            await stg.DoQuote(Q("BTC-PERP", 20200));
             Assert.Single(sti.infoList);                                  // throttled until the next quote time
             Assert.True(stg.dtNextQuote > DateTime.Now);
             Assert.Equal(0, (stg.dtNextQuote.TimeOfDay.TotalSeconds - offset + 3600) % 3600);
-            stg.DoQuote(Q("ETH-PERP", 1500));
+            await stg.DoQuote(Q("ETH-PERP", 1500));
             Assert.Equal(20200, stg.目前報價);                             // other symbols are ignored
 
             await stg.DoBuyOrder(sti, 0, Q("BTC-PERP", 20000), "固定口數");      // sim: recorded only

@@ -141,16 +141,16 @@ namespace ftxWorker.Tests
             var from = w.replies.Count;
             foreach (var ignored in new[] { "__HEARTBEAT__", "DIAG", "STATUS", "" })
                 await w.Publish(new { action = "ANY", messsage = ignored });
-            foreach (var cmd in new[] { "P12", "U5", "ON", "OFF", "?" })
+            foreach (var cmd in new[] { "P12", "U5", "ON", "OFF", "-P3", "+U4", "?" })
                 await w.Publish(new { action = "ANY", messsage = cmd });
 
             // both started workers listen on clientQ, so each command is answered twice
             var status = await w.Replies(p => p.action == "ANY", 2, from);
             Assert.All(status, p => Assert.Equal(Global.workStrategy.GetStatusInfo(), p.messsage));
-            var values = (await w.Replies(p => p.action == "OVERRIDE", 8, from)).Select(p => p.value).OrderBy(v => v);
-            Assert.Equal(new double[] { -2, -2, -2, -2, 5, 5, 12, 12 }, values);
+            var overrides = (await w.Replies(p => p.action == "OVERRIDE", 12, from)).Select(p => $"{p.messsage}={p.value}").Order(StringComparer.Ordinal);
+            Assert.Equal(new[] { "+U4=4", "+U4=4", "-P3=3", "-P3=3", "OFF=-2", "OFF=-2", "ON=-2", "ON=-2", "P12=12", "P12=12", "U5=5", "U5=5" }, overrides);
             await Task.Delay(500);
-            Assert.Equal(8, w.replies.Skip(from).Count(p => p.action == "OVERRIDE"));
+            Assert.Equal(12, w.replies.Skip(from).Count(p => p.action == "OVERRIDE"));
             Assert.Equal(2, w.replies.Skip(from).Count(p => p.action == "ANY"));
         }
 

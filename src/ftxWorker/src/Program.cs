@@ -128,7 +128,7 @@ namespace calbeTia
                             break;
                         case "QUOTE":
                             {
-                                Global.workStrategy.DoQuote(p.qe);
+                                await Global.workStrategy.DoQuote(p.qe);
                                 Global.agent.執行報價(p.qe);
                             }
                             break;

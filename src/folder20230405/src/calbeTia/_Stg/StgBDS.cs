@@ -217,7 +217,7 @@ namespace calbeTia
                     if ((qe.price - sti.目標多) >= 0)
                     {
                         AddStgInfo(sti, $"拉高{qe.price}過{sti.目標多}...");
-                        if (X.Exchange != enumExchange.OKX && sti.停損狀態 == enum停損狀態.停損 && 最多停損次數 <= sti.stg.最多停損次數)
+                        if (X.Exchange != enumExchange.OKX && sti.停損狀態 == enum停損狀態.停損 && 最多停損次數 <= sti.停損次數)
                         {
                             sti.停損狀態 = enum停損狀態.停損中;
                         }
@@ -247,7 +247,7 @@ namespace calbeTia
                     {
                         AddStgInfo(sti, $"殺低{qe.price}破{sti.目標空}...");
 
-                        if (X.Exchange != enumExchange.OKX && sti.停損狀態 == enum停損狀態.停損 && 最多停損次數 <= sti.stg.最多停損次數)
+                        if (X.Exchange != enumExchange.OKX && sti.停損狀態 == enum停損狀態.停損 && 最多停損次數 <= sti.停損次數)
                         {
                             sti.停損狀態 = enum停損狀態.停損中;
                         }
@@ -273,7 +273,7 @@ namespace calbeTia
                         when_buy = qe.price;    //(市價單用) 20230213 OKX 直接停損用
                     }
                 }
-                else if (sti.方向 == (int)enum方向.多 && sti.交易中部位 < 0 && 最多停損次數 <= sti.stg.最多停損次數 && sti.stg.最多停損次數 > sti.停損次數 && sti.停損狀態 == enum停損狀態.停損結束)
+                else if (sti.方向 == (int)enum方向.多 && sti.交易中部位 < 0 && 最多停損次數 <= sti.stg.最多停損次數 && sti.stg.最多停損次數 > sti.停損次數)
                 {
                     if (sti.停損狀態 == enum停損狀態.停損)
                     {
@@ -307,7 +307,7 @@ namespace calbeTia
                         }
                     }
                 }
-                else if (sti.方向 == (int)enum方向.空 && sti.交易中部位 > 0 && 最多停損次數 <= sti.stg.最多停損次數 && sti.stg.最多停損次數 > sti.停損次數 && sti.停損狀態 == enum停損狀態.停損結束)
+                else if (sti.方向 == (int)enum方向.空 && sti.交易中部位 > 0 && 最多停損次數 <= sti.stg.最多停損次數 && sti.stg.最多停損次數 > sti.停損次數)
                 {
                     if (sti.停損狀態 == enum停損狀態.停損)
                     {
@@ -351,7 +351,7 @@ namespace calbeTia
 
         public override void ApplyOrderUpdate(long orderId, string state, decimal price, decimal partial_filled)
         {
-            if (stgItem("@@@ApplyOrderUpdate") is StgItemBDS sti && sti.orders.FirstOrDefault() is ClsOrder ord)
+            if (stgItem("@@@ApplyOrderUpdate") is StgItemBDS sti && sti.orders.FirstOrDefault(o => o.orderId == orderId.ToString()) is ClsOrder ord)
             {
                 print($"stgItem orders:{sti.orders.Count} listeners:{FtxProcess.wsOrderRunId.Count}");
 

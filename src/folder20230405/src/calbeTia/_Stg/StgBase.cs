@@ -128,8 +128,10 @@ namespace calbeTia
 
         public async Task DoFtxOrder(ClsTradeRecord tr)
         {
-            while (true) try { var r = await Ftx.Market_orderAsync(marketSymbol: tr.貨幣, side: (tr.部位 > 0 ? OrderSide.Buy : OrderSide.Sell), size: (decimal)Math.Abs(tr.部位), price: tr.報價); break; } catch (Exception x) { FileLog("log", "FTX未下單", x.Message); }
+            for (int i = 1; ; i++) try { var r = await Ftx.Market_orderAsync(marketSymbol: tr.貨幣, side: (tr.部位 > 0 ? OrderSide.Buy : OrderSide.Sell), size: (decimal)Math.Abs(tr.部位), price: tr.報價); break; } catch (Exception x) { FileLog("log", "FTX未下單", x.Message); if (i == 下單重試次數) throw; await Task.Delay(1000); }
         }
+
+        const int 下單重試次數 = 3;
 
         public async Task DoTradeOkx(ClsTradeRecord tr)
         {
@@ -141,7 +143,7 @@ namespace calbeTia
 
         public async Task DoBinanceMarketOrder(ClsTradeRecord tr)
         {
-            while (true) try { await marketOrder(tr); break; } catch (Exception x) { FileLog("log", "Binance未下單", x.Message); }
+            for (int i = 1; ; i++) try { await marketOrder(tr); break; } catch (Exception x) { FileLog("log", "Binance未下單", x.Message); if (i == 下單重試次數) throw; await Task.Delay(1000); }
         }
 
         //先採取市價單
@@ -293,7 +295,7 @@ namespace calbeTia
                 {
                     Type type = Nullable.GetUnderlyingType(prop.PropertyType) is Type t ? t : prop.PropertyType;
 
-                    prop.SetValue(this, docData[prop.Name] == null ? null : Convert.ChangeType(docData[prop.Name], type));
+                    prop.SetValue(this, docData[prop.Name] == null ? null : type.IsEnum ? Enum.ToObject(type, docData[prop.Name]) : Convert.ChangeType(docData[prop.Name], type));
                 }
             }
 
@@ -398,15 +400,22 @@ namespace calbeTia
             if (!requiredTicks.Contains(ts)) requiredTicks.Add(ts);
         }
 
-        public void DoQuote(QuoteEntry qe)
+        readonly SemaphoreSlim quoteLock = new(1, 1);
+
+        public async Task DoQuote(QuoteEntry qe)
         {
             if (qe.symbol != 交易貨幣) return;
 
             目前報價 = qe.price;
             LatestQuotePrice = qe.price;
 
-            if (!TestAndSetNextQuote()) return;
-            ExecQuote(qe);
+            await quoteLock.WaitAsync();
+            try
+            {
+                if (!TestAndSetNextQuote()) return;
+                await ExecQuote(qe);
+            }
+            finally { quoteLock.Release(); }
         }
 
         //報價節流: 每 報價間隔 秒 (偏移 報價偏移 秒) 執行一次

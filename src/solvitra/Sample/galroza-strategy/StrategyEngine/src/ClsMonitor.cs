@@ -25,9 +25,11 @@ namespace calbeTia
             }
         }
 
+        PublisherClient publisher;
+
         public async Task SendString(string msg)
         {
-            PublisherClient publisher = await new PublisherClientBuilder { TopicName = new TopicName(Global.projectId, Global.topicServer), EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
+            publisher ??= await new PublisherClientBuilder { TopicName = new TopicName(Global.projectId, Global.topicServer), EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             await publisher.PublishAsync(msg);
         }
         public async Task Send<T>(string cmd, T data)
@@ -96,8 +98,8 @@ namespace calbeTia
                         if (cmdline.Length > 1)
                         {
                             string s = cmdline.ToUpper();
-                            if (s.StartsWith("P") || s.StartsWith("-P") || s.StartsWith("+P")) { double _tmp; bool _isnum = double.TryParse(s.Substring(1), out _tmp); if (_isnum) v = _tmp; }
-                            else if (s.StartsWith("U") || s.StartsWith("-U") || s.StartsWith("+U")) { double _tmp; bool _isnum = double.TryParse(s.Substring(1), out _tmp); if (_isnum) v = _tmp; }
+                            if (s.StartsWith("P") || s.StartsWith("-P") || s.StartsWith("+P")) { double _tmp; bool _isnum = double.TryParse(s.TrimStart('+', '-').Substring(1), out _tmp); if (_isnum) v = _tmp; }
+                            else if (s.StartsWith("U") || s.StartsWith("-U") || s.StartsWith("+U")) { double _tmp; bool _isnum = double.TryParse(s.TrimStart('+', '-').Substring(1), out _tmp); if (_isnum) v = _tmp; }
                             else if (s == "ON" || s == "OFF")
                                 v = -2;
                             if (v != -1)
@@ -107,6 +109,7 @@ namespace calbeTia
                                 p.timestamp = string.Format("{0:s}", DateTime.Now);
                                 p.action = "OVERRIDE";
                                 p.value = v;
+                                p.messsage = s;
                                 string hs = JsonConvert.SerializeObject(p);
                                 await SendString(hs);
                             }
