@@ -118,6 +118,13 @@ namespace ftxWorker.Tests
             await Api.LimitOrder("test", "BTC-PERP", 1, 19500);         // the item's second order: its own size (1), not the first's (2), decides
             ftx_RestApp.SetMarketPrice("BTC-PERP", 19500);              // it fills 1 of the 2: the remaining 1 goes at market (FTX限價或市價單 = 2)
             Assert.Equal(4, await Exchange());
+
+            stg = await Start(new() { ["Server"] = "okx", ["固定口數"] = 2 });
+            await Quote(stg, 20000);
+            await Quote(stg, 19990);                                    // the strategy is short 2: the rest is sold
+            await Api.LimitOrder("test", "BTC-PERP", -1, 20500);
+            ftx_RestApp.SetMarketPrice("BTC-PERP", 20500);
+            Assert.Equal(-4, await Exchange());
         }
 
         [Fact]

@@ -393,9 +393,9 @@ namespace calbeTia
                                 // 市價/限價 2/3
                                 if (X.GetVRDef<int>("DJConfig", "FTXOrder", "FTX限價或市價單") == 2)
                                 {
-                                    市價單($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, Math.Abs(remaining));
+                                    市價單($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, (sti.狀態 == (int)enum狀態.作空 ? -1 : 1) * Math.Abs(remaining));
                                 }
-                                else LimitOrder($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, remaining, price);
+                                else LimitOrder($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, (sti.狀態 == (int)enum狀態.作空 ? -1 : 1) * Math.Abs(remaining), price);
                             }
                         }
                     }
