@@ -389,13 +389,14 @@ namespace calbeTia
                                 sti.Trading = false;
 
                                 print($"create a market order !! with sti = {sti.國際碼} at {sti.進場價位} qe price {price}");
+                                decimal qty = (sti.狀態 == (int)enum狀態.作空 ? -1 : 1) * Math.Abs(remaining);   //空單為負
 
                                 // 市價/限價 2/3
                                 if (X.GetVRDef<int>("DJConfig", "FTXOrder", "FTX限價或市價單") == 2)
                                 {
-                                    市價單($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, (sti.狀態 == (int)enum狀態.作空 ? -1 : 1) * Math.Abs(remaining));
+                                    市價單($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, qty);
                                 }
-                                else LimitOrder($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, (sti.狀態 == (int)enum狀態.作空 ? -1 : 1) * Math.Abs(remaining), price);
+                                else LimitOrder($"{Math.Abs(remaining)}BTC的市價{((sti.狀態 == (int)enum狀態.作空) ? "空單" : "多單")}", X.MarketSymbol, qty, price);
                             }
                         }
                     }
