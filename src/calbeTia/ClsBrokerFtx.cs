@@ -468,7 +468,7 @@ namespace calbeTia
                                     if (_quantity == 成交量)
                                     {
                                         log.Debug($"銷毀委託控制物件 {_quantity} {order.symbol}");
-                                        orderControl?.DDD();  // 銷毀委託控制物件
+                                        orderControl?.Destroy();  // 銷毀委託控制物件
                                     }
                                     else
                                     {
@@ -516,14 +516,14 @@ namespace calbeTia
                         using (var fs = new System.IO.FileStream(strPath, System.IO.FileMode.Append))
                         {
                             rest = (Restful)mg.dictRestful.FirstOrDefault(n => ((RestfulOrder)n.Value).id == ((RestfulOrder)dic.First().Value.Result).id).Value;
-                            var stnmp1 = ((RestfulOrder)dic.First().Value.Result).createdAt.ConvertTimezone("Taipei Standard Time").ToTimestampKey();
+                            var timestampKey = ((RestfulOrder)dic.First().Value.Result).createdAt.ConvertTimezone("Taipei Standard Time").ToTimestampKey();
                             lock (clsMGT.lockLS校對紀錄)
                             {
                                 mg.ls校對紀錄.Add($"{rest.strategyId}\t{rest.symbol}\t{rest.createdAt:yyyy-MM-dd HH:mm:ss.ffff}\t{(rest.isLong ? "B" : "S")}\t \t \t \t \t \t {rest.positionSize}\t{rest.entryPrice}");
                             }
                             log.Debug($"{fs.SafeFileHandle.ToString()}");
                             var writer = new System.IO.StreamWriter(fs, UnicodeEncoding.UTF8);
-                            writer.WriteLine($"{rest.strategyId}\t{rest.symbol}\t{rest.createdAt:yyyy-MM-dd HH:mm:ss.ffff}\t{(rest.isLong ? "B" : "S")}\t \t \t \t \t \t {rest.positionSize}\t{rest.entryPrice}" + "\t" + stnmp1);
+                            writer.WriteLine($"{rest.strategyId}\t{rest.symbol}\t{rest.createdAt:yyyy-MM-dd HH:mm:ss.ffff}\t{(rest.isLong ? "B" : "S")}\t \t \t \t \t \t {rest.positionSize}\t{rest.entryPrice}" + "\t" + timestampKey);
                             writer.Flush();
                             fs.Close();
                         }
@@ -559,14 +559,14 @@ namespace calbeTia
                         {
                             rest = (Restful)mg.dictRestful.FirstOrDefault(n => ((RestfulOrder)n.Value).id == ((RestfulOrder)dic.First().Value.Result).id).Value;
                             rest.settled = true;
-                            var stnmp1 = ((RestfulOrder)dic.First().Value.Result).createdAt.ConvertTimezone("Taipei Standard Time").ToTimestampKey();
+                            var timestampKey = ((RestfulOrder)dic.First().Value.Result).createdAt.ConvertTimezone("Taipei Standard Time").ToTimestampKey();
                             lock (clsMGT.lockLS校對紀錄)
                             {
                                 mg.ls校對紀錄.Add($"{rest.strategyId}\t{rest.symbol}\t{rest.createdAt:yyyy-MM-dd HH:mm:ss.ffff}\t{(rest.isLong ? "B" : "S")}\t \t \t \t \t \t {rest.positionSize}\t{rest.entryPrice}");
                             }
                             log.Debug($"{fs.SafeFileHandle.ToString()}");
                             var writer = new System.IO.StreamWriter(fs, UnicodeEncoding.UTF8);
-                            writer.WriteLine($"{rest.strategyId}\t{rest.symbol}\t{rest.createdAt:yyyy-MM-dd HH:mm:ss.ffff}\t{(rest.isLong ? "B" : "S")}\t \t \t \t \t \t {rest.positionSize}\t{rest.entryPrice}" + "\t" + stnmp1);
+                            writer.WriteLine($"{rest.strategyId}\t{rest.symbol}\t{rest.createdAt:yyyy-MM-dd HH:mm:ss.ffff}\t{(rest.isLong ? "B" : "S")}\t \t \t \t \t \t {rest.positionSize}\t{rest.entryPrice}" + "\t" + timestampKey);
                             writer.Flush();
                             fs.Close();
                         }

@@ -93,7 +93,7 @@ namespace calbeTia
 
         public void ClearOrder(long id) => Drop(FindAll(t => t.Result.id == id));
 
-        public void DDD() => Drop(this.ToList());
+        public void Destroy() => Drop(this.ToList());
 
         public async Task Cancel()
         {
@@ -102,7 +102,7 @@ namespace calbeTia
             {
                 await ClsBrokerFtx.api.CancelOrder(t.Result.id.ToString());
             }
-            DDD();
+            Destroy();
         }
 
         public int Initial(double price, bool isLong = false)

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using System.ComponentModel;
 using System.Reflection;
-using ginq = System.Linq;
+using System.Linq;
 
 namespace calbeTia
 {

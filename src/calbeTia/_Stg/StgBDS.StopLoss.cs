@@ -19,7 +19,7 @@ namespace calbeTia
         }
 
         //價格穿過停損價: 設停損狀態, 停損次數加一
-        void если_停損(StgItemBDS sti, QuoteEntry qe)
+        void 檢查停損(StgItemBDS sti, QuoteEntry qe)
         {
             if (sti.停損狀態 == enum停損狀態.停損) return;
 

@@ -180,7 +180,7 @@ namespace calbeTia
                 }
                 
 
-                если_停損(sti, qe);
+                檢查停損(sti, qe);
 
                 if (sti.狀態 == (int)enum狀態.作多 && sti.多出場價 != null)
                 {

@@ -79,10 +79,10 @@ namespace calbeTia
             var docSet = await Global.firestore.Get("agent", Global.agentId);
             Global.setting.LoadDocument(docSet);
             //leverage default = null or less value of user's leverage config.
-            int _tmp = docSet.GetValue<int>("leverage");    //agent's leverage
-            if (_tmp > 0)                                   //first apply to agent
+            int leverage = docSet.GetValue<int>("leverage");    //agent's leverage
+            if (leverage > 0)                                   //first apply to agent
             {
-                Global.account.Leverage = Math.Min(Convert.ToInt32(km.GetValueOrDefault("leverage", 1)), _tmp);
+                Global.account.Leverage = Math.Min(Convert.ToInt32(km.GetValueOrDefault("leverage", 1)), leverage);
             }
             #endregion
             await StartWorker.Start(docSet);
@@ -113,16 +113,16 @@ namespace calbeTia
                     switch (p.action)
                     {
                         case "ANY":
-                            string coin = p.messsage; //不為空表示該token存在.
-                            if (string.IsNullOrEmpty(coin)) break;
-                            switch (coin.ToUpper())
+                            string cmdline = p.messsage; //不為空表示該token存在.
+                            if (string.IsNullOrEmpty(cmdline)) break;
+                            switch (cmdline.ToUpper())
                             {
                                 case "__HEARTBEAT__":
                                 case "DIAG":
                                 case "STATUS":
                                     break;
                                 default:
-                                    await Global.monitor.RunCommand(coin);
+                                    await Global.monitor.RunCommand(cmdline);
                                     break;
                             }
                             break;
