@@ -267,7 +267,7 @@ namespace calbeTia
                                         clsOrderControl orderControl = new clsOrderControl(order.symbol, order.strategyId, order.orderUid, myContract.buffeRange, myContract.over);
                                         var retOC = orderControl.Initial((double)order.price, order.isLong);
                                         log.Debug($"{order.symbol}\t{order.price}\t{order.isLong}");
-                                        if (retOC as int? == -1)
+                                        if (retOC == -1)
                                         {
                                             log.Error($"use DefaultOrderPrice");
                                             orderControl.Initial((double)clsStrategies.DefaultOrderPrice(order.symbol));
@@ -507,7 +507,7 @@ namespace calbeTia
                 {
                     lock (mg.lockObj)
                     {
-                        Restful rest = (Restful)mg.dictRestful.FirstOrDefault(n => ((RestfulOrder)n.Value).id == ((RestfulOrder)dic.First().Value.Result).id).Value;
+                        Restful rest = (Restful)mg.dictRestful.FirstOrDefault(n => n.Value.id == ((RestfulOrder)dic.First().Value.Result).id).Value;
                         rest.positionSize += quantity;
                         rest.settled = true;
                         log.Debug($"{lsDic委託.Count} rest.positionSize:{rest.positionSize}");
@@ -515,7 +515,7 @@ namespace calbeTia
                         string strPath = $"{@"c:\ftpdata\校對匯出\"}{DateTime.Now.ConvertTimezone("Taipei Standard Time").ToString("yyyy-MM-dd")}" + "-" + clsMGT.workerId + ".csv";
                         using (var fs = new System.IO.FileStream(strPath, System.IO.FileMode.Append))
                         {
-                            rest = (Restful)mg.dictRestful.FirstOrDefault(n => ((RestfulOrder)n.Value).id == ((RestfulOrder)dic.First().Value.Result).id).Value;
+                            rest = (Restful)mg.dictRestful.FirstOrDefault(n => n.Value.id == ((RestfulOrder)dic.First().Value.Result).id).Value;
                             var timestampKey = ((RestfulOrder)dic.First().Value.Result).createdAt.ConvertTimezone("Taipei Standard Time").ToTimestampKey();
                             lock (clsMGT.lockLS校對紀錄)
                             {
@@ -550,14 +550,14 @@ namespace calbeTia
                     is1st = true;
                     lock (mg.lockObj)
                     {
-                        Restful rest = (Restful)mg.dictRestful.FirstOrDefault(n => ((RestfulOrder)n.Value).id == ((RestfulOrder)dic.First().Value.Result).id).Value;
+                        Restful rest = (Restful)mg.dictRestful.FirstOrDefault(n => n.Value.id == ((RestfulOrder)dic.First().Value.Result).id).Value;
                         rest.positionSize += (dic.First().Value.Result.quantity > 0) ? rest.filled : -rest.filled;
                         log.Debug($"{lsDic委託.Count} rest.positionSize:{rest.positionSize}");
                         removedDic委託 = dic;
                         string strPath = $"{@"c:\ftpdata\校對匯出\"}{DateTime.Now.ConvertTimezone("Taipei Standard Time").ToString("yyyy-MM-dd")}" + "-" + clsMGT.workerId + ".csv";
                         using (var fs = new System.IO.FileStream(strPath, System.IO.FileMode.Append))
                         {
-                            rest = (Restful)mg.dictRestful.FirstOrDefault(n => ((RestfulOrder)n.Value).id == ((RestfulOrder)dic.First().Value.Result).id).Value;
+                            rest = (Restful)mg.dictRestful.FirstOrDefault(n => n.Value.id == ((RestfulOrder)dic.First().Value.Result).id).Value;
                             rest.settled = true;
                             var timestampKey = ((RestfulOrder)dic.First().Value.Result).createdAt.ConvertTimezone("Taipei Standard Time").ToTimestampKey();
                             lock (clsMGT.lockLS校對紀錄)

@@ -98,8 +98,8 @@ namespace calbeTia
                         if (cmdline.Length > 1)
                         {
                             string s = cmdline.ToUpper();
-                            if (s.StartsWith("P") || s.StartsWith("-P") || s.StartsWith("+P")) { double _tmp; bool _isnum = double.TryParse(s.TrimStart('+', '-').Substring(1), out _tmp); if (_isnum) v = _tmp; }
-                            else if (s.StartsWith("U") || s.StartsWith("-U") || s.StartsWith("+U")) { double _tmp; bool _isnum = double.TryParse(s.TrimStart('+', '-').Substring(1), out _tmp); if (_isnum) v = _tmp; }
+                            if (s.StartsWith("P") || s.StartsWith("-P") || s.StartsWith("+P")) { if (double.TryParse(s.TrimStart('+', '-').Substring(1), out double n)) v = n; }
+                            else if (s.StartsWith("U") || s.StartsWith("-U") || s.StartsWith("+U")) { if (double.TryParse(s.TrimStart('+', '-').Substring(1), out double n)) v = n; }
                             else if (s == "ON" || s == "OFF")
                                 v = -2;
                             if (v != -1)

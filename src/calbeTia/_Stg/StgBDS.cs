@@ -277,7 +277,7 @@ namespace calbeTia
                 {
                     if (sti.停損狀態 == enum停損狀態.停損)
                     {
-                        if ((decimal)qe.price - sti.停損價 < 直接停損差距)
+                        if (qe.price - sti.停損價 < 直接停損差距)
                         {
                         }
                         else if (sti.狀態 == (int)enum狀態.作多)
@@ -311,7 +311,7 @@ namespace calbeTia
                 {
                     if (sti.停損狀態 == enum停損狀態.停損)
                     {
-                        if (sti.停損價 - (decimal)qe.price < 直接停損差距)
+                        if (sti.停損價 - qe.price < 直接停損差距)
                         {
                         }
                         else if (sti.狀態 == (int)enum狀態.作空)

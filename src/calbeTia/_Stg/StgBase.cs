@@ -128,7 +128,7 @@ namespace calbeTia
 
         public async Task DoFtxOrder(ClsTradeRecord tr)
         {
-            for (int i = 1; ; i++) try { var r = await Ftx.Market_orderAsync(marketSymbol: tr.貨幣, side: (tr.部位 > 0 ? OrderSide.Buy : OrderSide.Sell), size: (decimal)Math.Abs(tr.部位), price: tr.報價); break; } catch (Exception x) { FileLog("log", "FTX未下單", x.Message); if (i == 下單重試次數) throw; await Task.Delay(1000); }
+            for (int i = 1; ; i++) try { await Ftx.Market_orderAsync(marketSymbol: tr.貨幣, side: (tr.部位 > 0 ? OrderSide.Buy : OrderSide.Sell), size: Math.Abs(tr.部位), price: tr.報價); break; } catch (Exception x) { FileLog("log", "FTX未下單", x.Message); if (i == 下單重試次數) throw; await Task.Delay(1000); }
         }
 
         const int 下單重試次數 = 3;
@@ -160,13 +160,13 @@ namespace calbeTia
                 if (X.Exchange == enumExchange.OKX)
                 {
                     await Api.okxOrder(msg);
-                    await DoTrade(sti, filled, qe, msg, (decimal)filled);
+                    await DoTrade(sti, filled, qe, msg, filled);
                 }
                 else
                 {
                     if (X.MarketSymbol == "BTCUSDT")
                     {
-                        await DoTrade(sti, filled, qe, msg, (decimal)filled);
+                        await DoTrade(sti, filled, qe, msg, filled);
                         await Api.LimitOrder(msg, X.MarketSymbol, filled, qe.price);
                     }
 
@@ -175,7 +175,7 @@ namespace calbeTia
                         Console.WriteLine($"FTX市價下單中...{msg}  {X.Equity}  {filled}  {qe.price}");
                         Console.WriteLine($"FTX市價下單結束...{msg}");
 
-                        await DoTrade(sti, filled, qe, msg, (decimal)filled);
+                        await DoTrade(sti, filled, qe, msg, filled);
                     }
                 }
             }
@@ -195,13 +195,13 @@ namespace calbeTia
                 if (X.Exchange == enumExchange.OKX)
                 {
                     await Api.okxOrder(msg);
-                    await DoTrade(sti, -filled, qe, msg, (decimal)filled);
+                    await DoTrade(sti, -filled, qe, msg, filled);
                 }
                 else
                 {
                     if (X.MarketSymbol == "BTCUSDT")
                     {
-                        await DoTrade(sti, -filled, qe, msg, (decimal)filled);
+                        await DoTrade(sti, -filled, qe, msg, filled);
                         await Api.LimitOrder(msg, X.MarketSymbol, -filled, qe.price);
                     }
 
@@ -210,7 +210,7 @@ namespace calbeTia
                         Console.WriteLine($"FTX市價下單中...{msg}  {X.Equity}  {filled}  {qe.price}");
                         Console.WriteLine($"FTX市價下單結束...{msg}");
 
-                        await DoTrade(sti, -filled, qe, msg, (decimal)filled);
+                        await DoTrade(sti, -filled, qe, msg, filled);
                     }
                 }
             }
@@ -303,8 +303,6 @@ namespace calbeTia
 
             var list = (List<object>)docData["listStgItem"];
 
-            Type ftx_order_type = typeof(ClsOrder);
-
             foreach (Dictionary<string, object> dictStgItem in list)
             {
                 StgItemBase sti = CreateStgItem(DateTime.Now, LatestQuotePrice);
@@ -329,11 +327,11 @@ namespace calbeTia
 
                         foreach (Dictionary<string, object> dictOrder in (List<object>)dictStgItem["orders"])
                         {
-                            var order = (ClsOrder)Activator.CreateInstance(ftx_order_type)!;
+                            var order = new ClsOrder();
 
                             foreach (string k in dictOrder.Keys)
                             {
-                                var info = ftx_order_type.GetField(k, BindingFlags.Public | BindingFlags.Instance);
+                                var info = typeof(ClsOrder).GetField(k, BindingFlags.Public | BindingFlags.Instance);
                                 if (info is null) continue;
                                 var val = dictOrder[k];
 

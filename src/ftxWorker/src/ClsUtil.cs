@@ -62,7 +62,7 @@ namespace calbeTia
             {
                 double r = double.Parse(ratio_or_point.Substring(0, ratio_or_point.Length - 1));
                 decimal rs = price * (decimal)(r / 100);
-                rs = Convert.ToDecimal(Math.Round(rs, 2));
+                rs = Math.Round(rs, 2);
                 System.Console.WriteLine("PctOrPt => {0:f}", rs);
                 return rs;
             }
