@@ -21,6 +21,7 @@ namespace calbeTia
     public class ClsBrokerFtx : ClsBroker
     {
         // 換行模式：定量成交還剩餘多少 且 最後一筆成交超過 xx % ，xx 假設 20
+
         public static ftx_RestApp api;
 
         public ClsBrokerFtx(ClsAccount account)

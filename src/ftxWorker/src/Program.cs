@@ -93,7 +93,6 @@ namespace calbeTia
             #region 3. 啟動 websocket
 
             _ = sw.KeepAlive();
-            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
             var subscriberApi = await new SubscriberServiceApiClientBuilder { EmulatorDetection = Google.Api.Gax.EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             await subscriberApi.CreateSubscriptionAsync(new SubscriptionName(Global.projectId, Global.subscriptionId), new TopicName(Global.projectId, Global.topicClient), pushConfig: null, ackDeadlineSeconds: 60);
             SubscriberClient subscriber = await SubscriberClient.CreateAsync(
